@@ -136,7 +136,7 @@ namespace ZenlaRen
             var fileName = "Updater_Log_";
             try
             {
-                ManagePanelVisibility(new UIPanel[] { UIPanel.Updating });
+                ManagePanelVisibility(UIPanel.Updating);
                 //****************************** Closing Melvino application if only it is running ************
                 if (IsCloseMelvinoAutomatically)
                 {
@@ -146,11 +146,11 @@ namespace ZenlaRen
                 {
                     while (Process.GetProcessesByName("MELVINO").ToList().Count > 0)
                     {
-                        ManagePanelVisibility(new UIPanel[] { UIPanel.Retry });
+                        ManagePanelVisibility(UIPanel.Retry);
                         manualResetEvent.WaitOne();
                     }
                 }
-                ManagePanelVisibility(new UIPanel[] { UIPanel.InstallingUpdates });
+                ManagePanelVisibility(UIPanel.InstallingUpdates);
                 System.Text.StringBuilder upgradeLogs = new System.Text.StringBuilder();
                 upgradeLogs.AppendLine(string.Format("isUpdateDatabase :{0}", isUpdateDatabase));
 

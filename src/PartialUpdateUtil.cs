@@ -52,7 +52,7 @@ namespace ZenlaRen
                     {
                         while (Process.GetProcessesByName("MELVINO").ToList().Count > 0)
                         {
-                            ManagePanelVisibility(new UIPanel[] { UIPanel.Retry });
+                            ManagePanelVisibility(UIPanel.Retry);
                             manualResetEvent.WaitOne();
                         }
                     }
@@ -60,7 +60,7 @@ namespace ZenlaRen
                 {
                     downloadTask = new Task(() =>
                     {
-                        ManagePanelVisibility(new UIPanel[] { UIPanel.Downloading });
+                        ManagePanelVisibility(UIPanel.Downloading);
                         PartialUpdater.PartialUpdater.DoDownloadXml(sourceXmlContent, _installPath, updaterAction);
                         if (!cancelToken.IsCancellationRequested)
                         {
@@ -89,7 +89,7 @@ namespace ZenlaRen
             PartialUpdaterAction updaterAction = new PartialUpdaterAction(_updaterVersion, _progress, cancelToken);
             downloadTask = new System.Threading.Tasks.Task(() =>
             {
-                ManagePanelVisibility(new UIPanel[] { UIPanel.Updating });
+                ManagePanelVisibility(UIPanel.Updating);
                 PartialUpdater.PartialUpdater.DoUpdateXml(_installPath, updaterAction);
                 string melviNoLauncherPath = System.IO.Path.Combine(_installPath, "MELVINO.EXE");
                 if (System.IO.File.Exists(melviNoLauncherPath))
