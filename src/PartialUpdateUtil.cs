@@ -48,7 +48,7 @@ namespace ZenlaRen
 
                 updaterAction.onDownloadCompleted += (s, e) =>
                 {
-                    if (progress.TotalBytes == progress.DownloadedBytes)
+                    if (_progress.TotalBytes == _progress.DownloadedBytes)
                     {
                         while (Process.GetProcessesByName("MELVINO").ToList().Count > 0)
                         {

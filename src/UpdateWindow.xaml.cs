@@ -111,9 +111,6 @@ namespace ZenlaRen
             }
             _Updater.UpdateProgress += UpdateProgress;
             _Updater.ManageUpdatePanelVisibility += ManagePanelVisibility;
-            // The Donwloaded and Canceled handlers are attached after the download starts, so an
-            // event raised before the attaching lines run is not handled.
-            _Updater.StartDownloadProcess();
             //handle event if update downloaded
             _Updater.Donwloaded += () =>
             {
@@ -125,6 +122,7 @@ namespace ZenlaRen
                 {
                     App.CloseApp();
                 };
+            _Updater.StartDownloadProcess();
         }
 
         private void btnCancelUpdate_Click(object sender, RoutedEventArgs e)

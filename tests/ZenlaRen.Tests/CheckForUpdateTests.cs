@@ -5,27 +5,15 @@ using ZenlaRen.Common;
 
 namespace ZenlaRen.Tests
 {
-    public class CheckForUpdateTests : IDisposable
+    public class CheckForUpdateTests : ProductFolderTest
     {
-        private readonly string _folder = Path.Combine(Path.GetTempPath(), "ZenlaRen.Tests." + Guid.NewGuid());
-
-        public CheckForUpdateTests()
-        {
-            Directory.CreateDirectory(_folder);
-        }
-
-        public void Dispose()
-        {
-            Directory.Delete(_folder, true);
-        }
-
         [Fact]
         public void ArgumentsAndServedDescriptionGiveTheUpdateFacts()
         {
-            File.WriteAllText(Path.Combine(_folder, "update.xml"),
+            Write("update.xml",
                 "<update><version>9.0.15.6200</version><downloadlink>http://127.0.0.1/setup.msi</downloadlink>" +
                 "<dbupdateversion>9.0.15.0</dbupdateversion><partialdownloadconfiglink>http://127.0.0.1/partial.xml</partialdownloadconfiglink></update>");
-            using (var server = new StaticServer(_folder))
+            using (var server = new StaticServer(Folder))
             {
                 var args = new AppArguments(new[] { "xmldownloadlink", server.Url + "/update.xml", "targetdir", "/opt/product",
                     "currentversion", "9.0.14.6184", "currentculture", "hu-HU", "isautoupdate", "true" });
@@ -47,10 +35,10 @@ namespace ZenlaRen.Tests
         [Fact]
         public void DescriptionLackingAnElementIsRefused()
         {
-            File.WriteAllText(Path.Combine(_folder, "update.xml"),
+            Write("update.xml",
                 "<update><version>9.0.15.6200</version><downloadlink>http://127.0.0.1/setup.msi</downloadlink>" +
                 "<dbupdateversion>9.0.15.0</dbupdateversion></update>");
-            using (var server = new StaticServer(_folder))
+            using (var server = new StaticServer(Folder))
             {
                 Assert.False(new XmlInput().ReadXml(server.Url + "/update.xml"));
             }
