@@ -15,7 +15,6 @@ namespace ZenlaRen
         private string _updaterVersion;
         private XmlInput _xmlInputs;
         private IProgress _progress;
-        private DownloadProgress progress = new DownloadProgress();
         private string _installPath;
 
         public PartialUpdateUtil(XmlInput xmlInputs, string intallPath)

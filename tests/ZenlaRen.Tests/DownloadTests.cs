@@ -11,8 +11,6 @@ namespace ZenlaRen.Tests
 {
     public class DownloadTests : ProductFolderTest
     {
-        private static readonly string SetupPath = Path.Combine(ProductDir, "Downloads", "MELVINO.Setup." + Version + ".aup");
-
         private byte[] ServeSetup()
         {
             var setup = new byte[2 * 1024 * 1024];

@@ -47,9 +47,8 @@ namespace ZenlaRen.Tests
             var dbFile = Path.Combine(ProductDir, "DataBase", "data.db");
             Directory.CreateDirectory(Path.GetDirectoryName(dbFile));
             File.WriteAllText(dbFile, "records");
-            var setup = Path.Combine(ProductDir, "Downloads", "MELVINO.Setup." + Version + ".aup");
-            Directory.CreateDirectory(Path.GetDirectoryName(setup));
-            File.WriteAllText(setup, "setup");
+            Directory.CreateDirectory(Path.GetDirectoryName(SetupPath));
+            File.WriteAllText(SetupPath, "setup");
 
             var args = new AppArguments(new[] { "/u", "targetdir", Path.Combine(Folder, "install"),
                 "currentculture", "en-IN", "newversion", Version });
@@ -57,9 +56,9 @@ namespace ZenlaRen.Tests
             new FullUpdateUtil(args.UpdaterArg).StartUpdateProcess();
 
             // CloseUpdaterEXE names App, which Mono cannot load, so the task never ends well: wait for its files.
-            for (int i = 0; i < 300 && File.Exists(setup); i++)
+            for (int i = 0; i < 300 && File.Exists(SetupPath); i++)
                 Thread.Sleep(100);
-            Assert.False(File.Exists(setup));
+            Assert.False(File.Exists(SetupPath));
             var log = Assert.Single(Directory.GetFiles(Path.Combine(ProductDir, "Logs"), "Updater_Log_*"));
             Assert.StartsWith("error", File.ReadAllText(log));
             var backups = Directory.GetDirectories(ProductDir).Where(d => Guid.TryParse(Path.GetFileName(d), out _));

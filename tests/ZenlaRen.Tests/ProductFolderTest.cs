@@ -18,6 +18,7 @@ namespace ZenlaRen.Tests
         protected static readonly string ProductDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MELVINO V9.0");
         protected readonly string Folder = Path.Combine(Path.GetTempPath(), "ZenlaRen.Tests." + Guid.NewGuid());
+        protected static readonly string SetupPath = Path.Combine(ProductDir, "Downloads", "MELVINO.Setup." + Version + ".aup");
         private readonly bool _productDirExisted = Directory.Exists(ProductDir);
 
         protected ProductFolderTest()

@@ -1,6 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -24,16 +23,7 @@ namespace ZenlaRen.Tests
             listener.Stop();
             Url = "http://127.0.0.1:" + port;
             _process = Process.Start(new ProcessStartInfo("python3",
-                "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + folder + "\"")
-            {
-                UseShellExecute = false,
-                RedirectStandardOutput = true,
-                RedirectStandardError = true
-            });
-            _process.OutputDataReceived += (s, e) => { };
-            _process.ErrorDataReceived += (s, e) => { };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+                "-m http.server " + port + " --bind 127.0.0.1 --directory \"" + folder + "\"") { UseShellExecute = false });
             for (int i = 0; i < 100; i++)
             {
                 try
