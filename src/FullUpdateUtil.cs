@@ -89,14 +89,18 @@ namespace ZenlaRen
                 {
                     isDownloadCompleted = true;
                     saveFileStream.Close();
+                    httpRes.Close();
+                    return;
                 }
-                else if (httpRes.ContentLength < existLen)
+                else if (httpRes.ContentLength >= 0 && httpRes.ContentLength < existLen)
                 {
                     existLen = 0;
                     saveFileStream.Position = 0;
                     saveFileStream.SetLength(httpRes.ContentLength);
                 }
 
+                httpRes.Close();
+                httpReq = (HttpWebRequest)HttpWebRequest.Create(sourceURL);
                 httpReq.AddRange(existLen);
                 httpReq.Timeout = 30000;
 
@@ -112,6 +116,7 @@ namespace ZenlaRen
                     if (token.IsCancellationRequested)
                     {
                         resStream.Close();
+                        saveFileStream.Close();
                         ShowMessage("Update Cancel Token");
                         return;
                     }
@@ -289,9 +294,7 @@ namespace ZenlaRen
 
         private static void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
         {
-            // Get the subdirectories for the specified directory.
             DirectoryInfo dir = new DirectoryInfo(sourceDirName);
-            DirectoryInfo[] dirs = dir.GetDirectories();
 
             if (!dir.Exists)
             {
@@ -299,6 +302,8 @@ namespace ZenlaRen
                     "Source directory does not exist or could not be found: "
                     + sourceDirName);
             }
+            // Get the subdirectories for the specified directory.
+            DirectoryInfo[] dirs = dir.GetDirectories();
             // If the destination directory doesn't exist, create it.
             if (!Directory.Exists(destDirName))
             {

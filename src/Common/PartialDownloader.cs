@@ -176,8 +176,10 @@ namespace ZenlaRen.Common
 					}
 				}
 			}
-			catch (WebException)
+			catch (WebException ex)
 			{
+				progress.ReportError(ex);
+				return string.Empty;
 			}
 			return destinationPath;
 		}
@@ -206,6 +208,7 @@ namespace ZenlaRen.Common
 				}
 
 				File.Delete(destinationPath);
+				existLen = 0;
 				fileStream = new FileStream(destinationPath, FileMode.Create,
 						FileAccess.Write, FileShare.ReadWrite);
 
@@ -216,14 +219,18 @@ namespace ZenlaRen.Common
 				if (httpRes.ContentLength == existLen)
 				{
 					fileStream.Close();
+					httpRes.Close();
+					return destinationPath;
 				}
-				else if (httpRes.ContentLength < existLen)
+				else if (httpRes.ContentLength >= 0 && httpRes.ContentLength < existLen)
 				{
 					existLen = 0;
 					fileStream.Position = 0;
 					fileStream.SetLength(httpRes.ContentLength);
 				}
 
+				httpRes.Close();
+				httpReq = (HttpWebRequest)WebRequest.Create(sourceURL);
 				httpReq.AddRange(existLen);
 				httpReq.Timeout = Constants.RequestTimeout;
 				httpRes = (HttpWebResponse)httpReq.GetResponse();
@@ -238,6 +245,7 @@ namespace ZenlaRen.Common
 					if (token.IsCancellationRequested)
 					{
 						resStream.Close();
+						fileStream.Close();
 						return destinationPath;
 					}
 					fileStream.Write(downBuffer, 0, downByte);

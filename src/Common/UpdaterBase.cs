@@ -171,14 +171,18 @@ namespace ZenlaRen.Common
 				if (httpRes.ContentLength == existLen)
 				{
 					fileStream.Close();
+					httpRes.Close();
+					return destinationPath;
 				}
-				else if (httpRes.ContentLength < existLen)
+				else if (httpRes.ContentLength >= 0 && httpRes.ContentLength < existLen)
 				{
 					existLen = 0;
 					fileStream.Position = 0;
 					fileStream.SetLength(httpRes.ContentLength);
 				}
 
+				httpRes.Close();
+				httpReq = (HttpWebRequest)WebRequest.Create(sourceURL);
 				httpReq.AddRange(existLen);
 				httpReq.Timeout = Constants.RequestTimeout;
 				httpRes = (HttpWebResponse)httpReq.GetResponse();
@@ -192,6 +196,7 @@ namespace ZenlaRen.Common
 					if (token.IsCancellationRequested)
 					{
 						resStream.Close();
+						fileStream.Close();
 						return string.Empty;
 					}
 					fileStream.Write(downBuffer, 0, downByte);

@@ -55,7 +55,7 @@ namespace ZenlaRen.PartialUpdater
         public void AddComparisionResult(IUpdatableEntity entity, eAction action, string targetPath)
         {
             var EntityCompareResultItem = new EntityCompareResult(entity, action, targetPath);
-            if (HasEntry(entity))
+            if (HasEntry(entity) && System.Diagnostics.Debugger.IsAttached)
                 System.Diagnostics.Debugger.Break();
             _entityCompareResult.Add(EntityCompareResultItem);
         }
@@ -76,7 +76,7 @@ namespace ZenlaRen.PartialUpdater
 
         public bool HasEntry(IUpdatableEntity entity)
         {
-            return _entityCompareResult.Any(a => a.Entity.Equals(entity));
+            return _entityCompareResult.Any(a => ((IEquatable<IUpdatableEntity>)a.Entity).Equals(entity));
 
         }
     }

@@ -12,9 +12,8 @@ namespace ZenlaRen.PartialUpdater
         internal static string GetHash(string filePath)
         {
             using (FileStream stream = File.OpenRead(filePath))
+            using (MD5 transformAlgorithm = new MD5CryptoServiceProvider())
             {
-                MD5 transformAlgorithm = new MD5CryptoServiceProvider();
-
                 byte[] hash = transformAlgorithm.ComputeHash(stream);
 
                 stream.Close();
@@ -63,9 +62,7 @@ namespace ZenlaRen.PartialUpdater
 
         internal static void DirectoryCopy(string sourceDirName, string destDirName, bool copySubDirs)
         {
-            // Get the subdirectories for the specified directory.
             DirectoryInfo dir = new DirectoryInfo(sourceDirName);
-            DirectoryInfo[] dirs = dir.GetDirectories();
 
             if (!dir.Exists)
             {
@@ -73,6 +70,9 @@ namespace ZenlaRen.PartialUpdater
                     "Source directory does not exist or could not be found: "
                     + sourceDirName);
             }
+
+            // Get the subdirectories for the specified directory.
+            DirectoryInfo[] dirs = dir.GetDirectories();
 
             // If the destination directory doesn't exist, create it.
             if (!Directory.Exists(destDirName))

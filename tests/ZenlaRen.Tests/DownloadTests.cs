@@ -64,7 +64,24 @@ namespace ZenlaRen.Tests
                 Assert.True(canceled.Wait(30000));
                 Assert.False(downloaded);
                 Assert.True(new FileInfo(SetupPath).Length < setup.Length);
+                // The cancelled download lets go of the setup file.
+                new FileStream(SetupPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Close();
             }
+        }
+
+        [Fact]
+        public void DownloadOverAnEarlierFileOfTheServedLengthGivesTheServedFile()
+        {
+            var served = Write("served/update/changed.dll", "new bytes");
+            var config = Write("downloads/config.xml", "new bytes");
+            var earlier = Write("downloads/changed.dll", "old bytes");
+            using (var server = new StaticServer(Path.GetDirectoryName(served)))
+            {
+                Assert.Equal(config, UpdaterBase.DownloadFile(server.Url + "/changed.dll", config, CancellationToken.None));
+                Assert.Equal(earlier, PartialDownloader.DownloadFile(server.Url + "/changed.dll", earlier, CancellationToken.None, new DownloadProgress()));
+            }
+            Assert.Equal("new bytes", File.ReadAllText(config));
+            Assert.Equal("new bytes", File.ReadAllText(earlier));
         }
 
         [Fact]
