@@ -102,7 +102,7 @@ namespace ZenlaRen
                 httpRes.Close();
                 httpReq = (HttpWebRequest)HttpWebRequest.Create(sourceURL);
                 httpReq.AddRange(existLen);
-                httpReq.Timeout = 30000;
+                httpReq.Timeout = Constants.RequestTimeout;
 
                 httpRes = (HttpWebResponse)httpReq.GetResponse();
 

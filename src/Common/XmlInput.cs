@@ -46,7 +46,7 @@ namespace ZenlaRen.Common
             try
             {
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);
-                request.Timeout = 30000;
+                request.Timeout = Constants.RequestTimeout;
                 HttpWebResponse response = request.GetResponse() as HttpWebResponse;
                 using (Stream stream = response.GetResponseStream())
                 {
