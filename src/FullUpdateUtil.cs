@@ -149,7 +149,7 @@ namespace ZenlaRen
                 }
                 else
                 {
-                    while (Process.GetProcessesByName("MELVINO").ToList().Count > 0)
+                    while (Process.GetProcessesByName(Constants.Melvino).ToList().Count > 0)
                     {
                         ManagePanelVisibility(UIPanel.Retry);
                         manualResetEvent.WaitOne();
@@ -175,7 +175,7 @@ namespace ZenlaRen
 
                 }
 
-                string melviNoLauncherPath = System.IO.Path.Combine(targetDirToInstall, "MELVINO.EXE");
+                string melviNoLauncherPath = System.IO.Path.Combine(targetDirToInstall, Constants.MelviNoExe);
                 upgradeLogs.AppendLine(string.Format("Start new installed melvino from:{0}", melviNoLauncherPath));
                 Log(upgradeLogs.ToString(), fileName);
 
@@ -202,7 +202,7 @@ namespace ZenlaRen
         }
         public static void Log(string data, string fileName)
         {
-            string melvinoLogDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), "MELVINO V9.0", "Logs");
+            string melvinoLogDir = System.IO.Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData), Constants.ProductName, "Logs");
             try
             {
                 if (!System.IO.Directory.Exists(melvinoLogDir))
@@ -264,7 +264,7 @@ namespace ZenlaRen
         private static string GetDownloadDestination(Version newVersion)
         {
             var targetFileName = $"MELVINO.Setup.{ newVersion }.aup";
-            string tempMelvinoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MELVINO V9.0", "Downloads");
+            string tempMelvinoDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), Constants.ProductName, "Downloads");
             if (!Directory.Exists(tempMelvinoDir))
                 Directory.CreateDirectory(tempMelvinoDir);
 

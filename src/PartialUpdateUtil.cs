@@ -49,7 +49,7 @@ namespace ZenlaRen
                 {
                     if (_progress.TotalBytes == _progress.DownloadedBytes)
                     {
-                        while (Process.GetProcessesByName("MELVINO").ToList().Count > 0)
+                        while (Process.GetProcessesByName(Constants.Melvino).ToList().Count > 0)
                         {
                             ManagePanelVisibility(UIPanel.Retry);
                             manualResetEvent.WaitOne();
@@ -90,7 +90,7 @@ namespace ZenlaRen
             {
                 ManagePanelVisibility(UIPanel.Updating);
                 PartialUpdater.PartialUpdater.DoUpdateXml(_installPath, updaterAction);
-                string melviNoLauncherPath = System.IO.Path.Combine(_installPath, "MELVINO.EXE");
+                string melviNoLauncherPath = System.IO.Path.Combine(_installPath, Constants.MelviNoExe);
                 if (System.IO.File.Exists(melviNoLauncherPath))
                 {
                     System.Diagnostics.Process.Start(melviNoLauncherPath);

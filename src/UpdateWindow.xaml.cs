@@ -86,7 +86,7 @@ namespace ZenlaRen
         private void btnRetry_Click(object sender, RoutedEventArgs e)
         {
             //Melvino application is not running start update now
-            Process[] process = Process.GetProcessesByName("MELVINO");
+            Process[] process = Process.GetProcessesByName(Constants.Melvino);
             // Installing proceeds only once no MELVINO process is left; otherwise the click does
             // nothing and the retry panel stays up.
             if (process.Length == 0)

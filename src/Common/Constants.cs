@@ -36,6 +36,6 @@ namespace ZenlaRen.Common
 		/// <summary>
 		/// The database directory
 		/// </summary>
-		internal static readonly string DBDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "MELVINO V9.0", "DataBase");
+		internal static readonly string DBDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), ProductName, "DataBase");
 	}
 }

@@ -237,7 +237,7 @@ namespace ZenlaRen.Common
 		/// </summary>
 		protected void CloseAllMelviNoInstances()
 		{
-			var melvinoInstances = Process.GetProcessesByName(@"MELVINO");
+			var melvinoInstances = Process.GetProcessesByName(Constants.Melvino);
 			if (melvinoInstances.Length > 0)
 			{
 				foreach (var pro in melvinoInstances)

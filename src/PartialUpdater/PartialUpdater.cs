@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using ZenlaRen.Common;
 
 namespace ZenlaRen.PartialUpdater
 {
@@ -15,7 +16,7 @@ namespace ZenlaRen.PartialUpdater
             var destEntity = UpdatableEntityFactory.GetDirectoryEntity(destPath);
 
             var folderPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var subDirPath = Path.Combine(folderPath, "MELVINO V9.0");
+            var subDirPath = Path.Combine(folderPath, Constants.ProductName);
             var commonAppFolderEntity = UpdatableEntityFactory.GetDirectoryEntity(subDirPath);
 
             destEntity.SubDirectories.AddRange(commonAppFolderEntity.SubDirectories);

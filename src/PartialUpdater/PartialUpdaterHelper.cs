@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using ZenlaRen.Common;
 using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Serialization;
@@ -25,7 +26,7 @@ namespace ZenlaRen.PartialUpdater
         internal static string GetPartialDownloadConfigPath(string version)
         {
             var programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var melvinoPath = Path.Combine(programDataPath, "MELVINO V9.0", "Downloads", version);
+            var melvinoPath = Path.Combine(programDataPath, Constants.ProductName, "Downloads", version);
             var downloadPath = Directory.CreateDirectory(melvinoPath);
 
             var configPath = Path.Combine(downloadPath.FullName, "FennenexPartialUpdateConfig.xml");
@@ -39,7 +40,7 @@ namespace ZenlaRen.PartialUpdater
         internal static string GetPartialDownloadPath(string version)
         {
             var programDataPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
-            var melvinoPath = Path.Combine(programDataPath, "MELVINO V9.0", "Downloads", version);
+            var melvinoPath = Path.Combine(programDataPath, Constants.ProductName, "Downloads", version);
             var downloadPath = Directory.CreateDirectory(melvinoPath);
 
             return downloadPath.FullName;
