@@ -48,8 +48,8 @@ namespace ZenlaRen
 
                     if (!cancelToken.IsCancellationRequested)
                     {
-                        if (Donwloaded != null)
-                            Donwloaded();
+                        if (Downloaded != null)
+                            Downloaded();
                     }
                     else
                     {

@@ -63,8 +63,8 @@ namespace ZenlaRen
                         PartialUpdater.PartialUpdater.DoDownloadXml(sourceXmlContent, _installPath, updaterAction);
                         if (!cancelToken.IsCancellationRequested)
                         {
-                            if (Donwloaded != null)
-                                Donwloaded();
+                            if (Downloaded != null)
+                                Downloaded();
                         }
                         else
                         {

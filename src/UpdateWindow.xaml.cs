@@ -112,7 +112,7 @@ namespace ZenlaRen
             _Updater.UpdateProgress += UpdateProgress;
             _Updater.ManageUpdatePanelVisibility += ManagePanelVisibility;
             //handle event if update downloaded
-            _Updater.Donwloaded += () =>
+            _Updater.Downloaded += () =>
             {
                 RestartInUpdateMode();
             };

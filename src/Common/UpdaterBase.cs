@@ -40,9 +40,9 @@ namespace ZenlaRen.Common
 		internal delManageUpdatePanelVisibility ManageUpdatePanelVisibility;
 
 		/// <summary>
-		/// The donwloaded
+		/// The downloaded
 		/// </summary>
-		internal delDonwloaded Donwloaded;
+		internal delDownloaded Downloaded;
 
 		/// <summary>
 		/// The canceled
@@ -63,9 +63,9 @@ namespace ZenlaRen.Common
 		internal delegate void delManageUpdatePanelVisibility(UIPanel uiPnl);
 
 		/// <summary>
-		/// Delegate delDonwloaded
+		/// Delegate delDownloaded
 		/// </summary>
-		internal delegate void delDonwloaded();
+		internal delegate void delDownloaded();
 
 		/// <summary>
 		/// Delegate delCanceled

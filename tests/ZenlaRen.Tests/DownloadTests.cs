@@ -39,7 +39,7 @@ namespace ZenlaRen.Tests
                 string text = null;
                 var downloaded = new ManualResetEventSlim();
                 updater.UpdateProgress += (p, s) => { percent = p; text = s; };
-                updater.Donwloaded += downloaded.Set;
+                updater.Downloaded += downloaded.Set;
                 updater.StartDownloadProcess();
                 Assert.True(downloaded.Wait(30000));
                 Assert.Equal(100, percent);
@@ -58,7 +58,7 @@ namespace ZenlaRen.Tests
                 var downloaded = false;
                 var canceled = new ManualResetEventSlim();
                 updater.UpdateProgress += (p, s) => updater.cts.Cancel();
-                updater.Donwloaded += () => downloaded = true;
+                updater.Downloaded += () => downloaded = true;
                 updater.Canceled += canceled.Set;
                 updater.StartDownloadProcess();
                 Assert.True(canceled.Wait(30000));
@@ -116,7 +116,7 @@ namespace ZenlaRen.Tests
                     var retry = new ManualResetEventSlim();
                     var downloaded = new ManualResetEventSlim();
                     updater.ManageUpdatePanelVisibility += panel => { if (panel == UIPanel.Retry) retry.Set(); };
-                    updater.Donwloaded += downloaded.Set;
+                    updater.Downloaded += downloaded.Set;
                     updater.StartDownloadProcess();
                     Assert.True(retry.Wait(30000));
                     Assert.False(downloaded.Wait(500));

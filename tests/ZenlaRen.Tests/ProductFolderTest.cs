@@ -69,13 +69,13 @@ namespace ZenlaRen.Tests
         }
 
         /// <summary>
-        /// Runs a partial download as UpdateWindow.btnUpdate_Click starts it, until Donwloaded.
+        /// Runs a partial download as UpdateWindow.btnUpdate_Click starts it, until Downloaded.
         /// </summary>
         internal void DownloadPartialUpdate(XmlInput xmlInput)
         {
             var updater = new PartialUpdateUtil(xmlInput, Path.Combine(Folder, "install"));
             var downloaded = new ManualResetEventSlim();
-            updater.Donwloaded += downloaded.Set;
+            updater.Downloaded += downloaded.Set;
             updater.StartDownloadProcess();
             Assert.True(downloaded.Wait(30000));
         }
