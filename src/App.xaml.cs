@@ -71,12 +71,12 @@ namespace ZenlaRen
         }
         private string[] SetUpdateArguments()
         {
-            string targerDir = @"C:\Program Files (x86)\AJAN ELECTRONICS\MELVINO V9.0";
+            string targetDir = @"C:\Program Files (x86)\AJAN ELECTRONICS\MELVINO V9.0";
             System.Version currentVersion = new System.Version("9.0.14.6184");
             string[] args = new string[] {
                    eArg.XmlDownloadLink.ToString().ToLowerInvariant(),@"http://localhost/AJANupdater/MelviNoUpdateConfig.xml"
 
-                ,eArg.TargetDir.ToString().ToLowerInvariant(), @targerDir
+                ,eArg.TargetDir.ToString().ToLowerInvariant(), targetDir
                 ,eArg.CurrentVersion.ToString().ToLowerInvariant(),currentVersion.ToString()
                 ,eArg.CurrentCulture.ToString().ToLowerInvariant(),@"en-IN"
                 ,eArg.isautoupdate.ToString().ToLowerInvariant(),"true"

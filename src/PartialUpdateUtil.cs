@@ -17,21 +17,21 @@ namespace ZenlaRen
         private IProgress _progress;
         private string _installPath;
 
-        public PartialUpdateUtil(XmlInput xmlInputs, string intallPath)
+        public PartialUpdateUtil(XmlInput xmlInputs, string installPath)
         {
             _updaterVersion = xmlInputs.NewVersion.ToString();
             _xmlInputs = xmlInputs;
             _progress = new DownloadProgress();
             InitProgress(_progress);
-            _installPath = intallPath;
+            _installPath = installPath;
         }
 
-        public PartialUpdateUtil(Version newVersion, string intallPath)
+        public PartialUpdateUtil(Version newVersion, string installPath)
         {
             _updaterVersion = newVersion.ToString();
             _progress = new DownloadProgress();
             InitProgress(_progress);
-            _installPath = intallPath;
+            _installPath = installPath;
         }
 
         internal override void StartDownloadProcess()

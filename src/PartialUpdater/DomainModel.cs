@@ -52,7 +52,7 @@ namespace ZenlaRen.PartialUpdater
             _entityCompareResult = new List<EntityCompareResult>();
         }
 
-        public void AddComparisionResult(IUpdatableEntity entity, eAction action, string targetPath)
+        public void AddComparisonResult(IUpdatableEntity entity, eAction action, string targetPath)
         {
             var EntityCompareResultItem = new EntityCompareResult(entity, action, targetPath);
             if (HasEntry(entity) && System.Diagnostics.Debugger.IsAttached)
@@ -60,11 +60,11 @@ namespace ZenlaRen.PartialUpdater
             _entityCompareResult.Add(EntityCompareResultItem);
         }
 
-        public void AddComparisionResults(EntityCompareResultCollection resultColl)
+        public void AddComparisonResults(EntityCompareResultCollection resultColl)
         {
             foreach (var item in resultColl._entityCompareResult)
             {
-                AddComparisionResult(item.Entity, item.Action, item.TargetPath);
+                AddComparisonResult(item.Entity, item.Action, item.TargetPath);
             }
         }
 

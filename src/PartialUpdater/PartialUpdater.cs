@@ -61,11 +61,11 @@ namespace ZenlaRen.PartialUpdater
                     result = destDirEntity.Files.FindIndex(a => a.NameEquals(file));
                     if (result < 0)
                     {
-                        compareResult.AddComparisionResult(file, eAction.Copy, destDirEntity.Path);
+                        compareResult.AddComparisonResult(file, eAction.Copy, destDirEntity.Path);
                     }
                     else
                     {
-                        compareResult.AddComparisionResult(file, eAction.Replace, destDirEntity.Path);
+                        compareResult.AddComparisonResult(file, eAction.Replace, destDirEntity.Path);
                     }
                 }
             }
@@ -76,7 +76,7 @@ namespace ZenlaRen.PartialUpdater
                 result = sourceDirEntity.Files.FindIndex(a => a.Equals(file));
                 if ((result < 0) && !compareResult.HasEntryForName(file))
                 {
-                    compareResult.AddComparisionResult(file, eAction.Delete, destDirEntity.Path);
+                    compareResult.AddComparisonResult(file, eAction.Delete, destDirEntity.Path);
                 }
             }
 
@@ -85,12 +85,12 @@ namespace ZenlaRen.PartialUpdater
                 result = destDirEntity.SubDirectories.FindIndex(a => a.Equals(subDirEntity));
                 if (result < 0)
                 {
-                    compareResult.AddComparisionResult(subDirEntity, eAction.Copy, destDirEntity.Path);
+                    compareResult.AddComparisonResult(subDirEntity, eAction.Copy, destDirEntity.Path);
                 }
                 else
                 {
                     var subResult = Compare(subDirEntity, destDirEntity.SubDirectories[result]);
-                    compareResult.AddComparisionResults(subResult);
+                    compareResult.AddComparisonResults(subResult);
                 }
             }
 
@@ -99,7 +99,7 @@ namespace ZenlaRen.PartialUpdater
                 result = sourceDirEntity.SubDirectories.FindIndex(a => a.Equals(subDirEntity));
                 if (result < 0)
                 {
-                    compareResult.AddComparisionResult(subDirEntity, eAction.Delete, destDirEntity.Path);
+                    compareResult.AddComparisonResult(subDirEntity, eAction.Delete, destDirEntity.Path);
                 }
             }
 
