@@ -210,7 +210,7 @@ namespace ZenlaRen
                     System.IO.Directory.CreateDirectory(melvinoLogDir);
                 }
                 var LogTimeStampFormat = DateTime.Now.ToString("yyyy-MM-dd-hh-mm-ss-tt-fffff");
-                String path = System.IO.Path.Combine(melvinoLogDir, @fileName + LogTimeStampFormat);
+                String path = System.IO.Path.Combine(melvinoLogDir, fileName + LogTimeStampFormat);
                 if (System.IO.File.Exists(path))
                     path = path + System.DateTime.Now.ToString("fffff");
                 using (FileStream stream = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read))
@@ -252,8 +252,8 @@ namespace ZenlaRen
                 var systemPath = Environment.GetFolderPath(Environment.SpecialFolder.System);
                 ProcessStartInfo info = new ProcessStartInfo(systemPath + @"\msiexec.exe", sb.ToString());
                 info.UseShellExecute = false;
-                Process msiUninstall = Process.Start(info);
-                msiUninstall.WaitForExit();
+                Process msiInstall = Process.Start(info);
+                msiInstall.WaitForExit();
             }
             catch (Exception ex)
             {

@@ -101,11 +101,11 @@ namespace ZenlaRen.PartialUpdater
         {
             try
             {
-                var IFilesToActOn = compareResult.EntityCompareResults.Where(a => a.Action == eAction.Copy || a.Action == eAction.Replace);
-                var totalSize = IFilesToActOn.Sum(a => PartialDownloader.GetBytes(a.Entity.Path));
+                var filesToActOn = compareResult.EntityCompareResults.Where(a => a.Action == eAction.Copy || a.Action == eAction.Replace);
+                var totalSize = filesToActOn.Sum(a => PartialDownloader.GetBytes(a.Entity.Path));
                 Progress.SetTotal(totalSize);
 
-                DownloadFiles(IFilesToActOn, sourcePath);
+                DownloadFiles(filesToActOn, sourcePath);
                 if (CancellationToken.IsCancellationRequested)
                 {
                     return false;
