@@ -166,12 +166,12 @@ namespace ZenlaRen
                 }
                 upgradeLogs.AppendLine(string.Format("dbBackupDir:{0}", dbTempBackup));
                 InstallProgram(downloadDest, targetDirToInstall);
-                upgradeLogs.AppendLine(string.Format("InstallProgram: Completed"));
+                upgradeLogs.AppendLine("InstallProgram: Completed");
                 //Restore DB from Temp folder
                 if (!isUpdateDatabase)
                 {
                     RestoreDB(dbTempBackup);
-                    upgradeLogs.AppendLine(string.Format("RestoreDB called after completed ,  for directory : {0}", dbTempBackup.ToString()));
+                    upgradeLogs.AppendLine(string.Format("RestoreDB called after completed ,  for directory : {0}", dbTempBackup));
 
                 }
 
@@ -191,7 +191,7 @@ namespace ZenlaRen
             catch (Exception e)
             {
                 ShowMessage("error" + e.StackTrace);
-                Log("error" + e.StackTrace.ToString(), fileName);
+                Log("error" + e.StackTrace, fileName);
 
             }
             finally
@@ -217,8 +217,7 @@ namespace ZenlaRen
                 {
                     using (StreamWriter writer = new StreamWriter(stream))
                     {
-                        var txtToWrite = data;
-                        writer.Write(txtToWrite);
+                        writer.Write(data);
                         writer.Flush();
                         writer.Close();
                     }
@@ -237,8 +236,7 @@ namespace ZenlaRen
         {
             try
             {
-                string msiName = msiFilePath;
-                string msiFileName = "\"" + msiName + "\"";
+                string msiFileName = "\"" + msiFilePath + "\"";
                 StringBuilder sb = new StringBuilder();
                 sb.Append("/i ");
                 sb.Append(msiFileName);

@@ -71,7 +71,7 @@ namespace ZenlaRen
             _appArguments = new AppArguments(args);
             // Only lowercase "isautoupdate" is found, and the value read is the next argument; if
             // the flag comes last, index + 1 runs past the end and throws.
-            int index = args.ToList().IndexOf("isautoupdate".ToLowerInvariant());
+            int index = args.ToList().IndexOf("isautoupdate");
             if (index > -1)
             {
                 // Convert.ToBoolean accepts only "true" or "false" (any case), so any other value
@@ -434,7 +434,7 @@ namespace ZenlaRen
             // Assumes the culture name has at least two characters; the invariant culture has an
             // empty name, so Substring would throw.
             string countryPack = Thread.CurrentThread.CurrentUICulture.Name;
-            string language = countryPack.Substring(0, 2).ToString();
+            string language = countryPack.Substring(0, 2);
 
             ResourceDictionary temp = new ResourceDictionary();
             string basePath = @"pack://application:,,,/Resources/UpdateWindow/UpdateWindow.";

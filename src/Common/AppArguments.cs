@@ -12,7 +12,7 @@ namespace ZenlaRen.Common
         public AppArguments(string[] args)
         {
             var argsList = args.ToList();
-            var isUpdaterMode = (argsList.IndexOf("/u".ToLowerInvariant())>-1);
+            var isUpdaterMode = (argsList.IndexOf("/u")>-1);
             if (isUpdaterMode)
             {
                 UpdaterArg = new UpdaterArguments(args);
@@ -57,12 +57,12 @@ namespace ZenlaRen.Common
             CurrentCulture = argList[argList.IndexOf("CurrentCulture".ToLowerInvariant()) + 1];
             
             NewVersion = new Version(argList[argList.IndexOf("NewVersion".ToLowerInvariant()) + 1]);
-            if (argList.IndexOf("/p".ToLowerInvariant()) > -1)
+            if (argList.IndexOf("/p") > -1)
             {
                 IsPartialUpdater = true;
             }
 
-            if (argList.IndexOf("/updatedb".ToLowerInvariant()) > -1)
+            if (argList.IndexOf("/updatedb") > -1)
             {
                 IsUpdateDB = true;
             }

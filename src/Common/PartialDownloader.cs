@@ -236,7 +236,6 @@ namespace ZenlaRen.Common
 				httpRes = (HttpWebResponse)httpReq.GetResponse();
 				Stream resStream = httpRes.GetResponseStream();
 
-				long totalDownloadSize = httpRes.ContentLength;
 
 				int downByte;
 				byte[] downBuffer = new byte[bufferSize];

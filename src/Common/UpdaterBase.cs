@@ -188,7 +188,6 @@ namespace ZenlaRen.Common
 				httpRes = (HttpWebResponse)httpReq.GetResponse();
 				Stream resStream = httpRes.GetResponseStream();
 
-				long totalDownloadSize = httpRes.ContentLength;
 				int downByte;
 				byte[] downBuffer = new byte[bufferSize];
 				while ((downByte = resStream.Read(downBuffer, 0, downBuffer.Length)) > 0)
