@@ -103,11 +103,6 @@ namespace ZenlaRen.Common
 			return links;
 		}
 
-		/// <summary>
-		/// Https the path combine.
-		/// </summary>
-		/// <param name="paths">The paths.</param>
-		/// <returns></returns>
 		private static bool IsInsideFolder(string baseFolder, string candidatePath)
 		{
 			var basePath = Path.GetFullPath(string.IsNullOrEmpty(baseFolder) ? "." : baseFolder)
@@ -116,6 +111,11 @@ namespace ZenlaRen.Common
 			return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
 		}
 
+		/// <summary>
+		/// Https the path combine.
+		/// </summary>
+		/// <param name="paths">The paths.</param>
+		/// <returns></returns>
 		private static string HttpPathCombine(params string[] paths)
 		{
 			var httpPath = paths[0];
