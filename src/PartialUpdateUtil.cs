@@ -110,8 +110,7 @@ namespace ZenlaRen
                       if (progress is DownloadProgress)
                       {
 
-                          var downloadProgress = progress as DownloadProgress;
-                          ProgressUpdate(downloadProgress.DownloadedBytes, downloadProgress.TotalBytes);
+                          ProgressUpdate(progress.DownloadedBytes, progress.TotalBytes);
                       }
                       else
                       {
