@@ -21,6 +21,7 @@ namespace ZenlaRen.PartialUpdater
 
 		/// <summary>
 		/// Sets the total.
+		/// SetTotal and SetCustomData set values ahead of later reports.
 		/// </summary>
 		/// <param name="total">The total.</param>
 		void SetTotal(long total);
@@ -61,7 +62,7 @@ namespace ZenlaRen.PartialUpdater
 		void Started();
 
 		/// <summary>
-		/// Reports the progress.
+		/// Reports the progress: completed out of total, with custom data passed along to progress listeners.
 		/// </summary>
 		/// <param name="completed">The completed.</param>
 		/// <param name="total">The total.</param>
